@@ -1,0 +1,18 @@
+namespace Mivanix
+{
+    /// <summary>
+    /// Carries the ID of the terminal that connected.
+    /// </summary>
+    public class ConnectedEventArgs
+    {
+        private int terminalID;
+        public int TerminalID
+        {
+            get { return terminalID; }
+        }
+        public ConnectedEventArgs(int terminalID)
+        {
+            this.terminalID = terminalID;
+        }
+    }
+}
