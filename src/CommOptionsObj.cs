@@ -1,3 +1,4 @@
+using SeldaTec = Mivanix.OseComm;
 using System;
 using System.IO;
 using System.Linq;
@@ -240,7 +241,7 @@ namespace Mivanix
 					return false;
 
 				// 2.3 Verifies if the ".FileExtension" has more then 4 characters
-				if(len - (indexDot + 1 + 1) > 3)
+				if(len - (indexDot + 1) > 3)
 					return false;
 			}
 

@@ -1,5 +1,7 @@
 namespace Mivanix
 {
+    public delegate void ConnectedEventHandler(object sender, ConnectedEventArgs e);
+
     /// <summary>
     /// Carries the ID of the terminal that connected.
     /// </summary>

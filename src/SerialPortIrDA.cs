@@ -1,4 +1,4 @@
-using OseComm;
+using static Mivanix.OseComm;
 using System.Threading;
 
 namespace Mivanix

@@ -1,8 +1,10 @@
-using OseComm;
+using static Mivanix.OseComm;
 
 namespace Mivanix
 
 {
+    public delegate void StatusInformationEventHandler(object sender, StatusInformationEventArgs e);
+
     /// <summary>
     /// Carries one status report: a StatusErrorCodes value mapped to a numeric Status, plus a
     /// message with up to two parameters filled in.
