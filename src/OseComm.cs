@@ -1225,7 +1225,7 @@ namespace Mivanix
                     if (StopOseCommProtocol(PROTOCOL_RETRY_TIMEOUT))
 						return StatusErrorCodes.ERR_USER_ABORT;
 				}
-				err = TransmitSessionFrame(sessionID, CMD_RECEIVE_FILE, 0, 0, _dataBuffer, 13);
+				err = TransmitSessionFrame(sessionID, CMD_RECEIVE_FILE, 0, 0, _dataBuffer, 14);
 				if(err != StatusErrorCodes.COMM_OK) 
 					return err;
 				err = ReceiveSessionFrame(ref sessionID, CMD_RECEIVE_FILE, ref rcvError, ref blockNr, ref frameLength, PROTOCOL_TIMEOUT);
@@ -1331,7 +1331,7 @@ namespace Mivanix
 			int i = 0;
 
 			while(File.Exists(filePathName) == true) {
-				filePathName = pc_path + "\\";
+				filePathName = pc_path + Path.DirectorySeparatorChar;
 				if(downType == DownType.DownNewExtension) {
 					if(i > 999)
 						return StatusErrorCodes.ERR_NO_MORE_EXT_AVAIL;
@@ -1348,7 +1348,7 @@ namespace Mivanix
 			return StatusErrorCodes.COMM_OK;
 		}
 		
-		private StatusErrorCodes StoreDataInFile(string filePathName, DownType downType, byte[] fileBuf, long fileSize) {
+		private StatusErrorCodes StoreDataInFile(ref string filePathName, DownType downType, byte[] fileBuf, long fileSize) {
 			if(Directory.Exists(Path.GetDirectoryName(filePathName)) == false) {
 				OnStatusInformation(StatusErrorCodes.ERR_PC_PATH_NOT_EXIST, Path.GetDirectoryName(filePathName), "");
 				return StatusErrorCodes.ERR_PC_PATH_NOT_EXIST;
@@ -1428,7 +1428,7 @@ namespace Mivanix
 			if(comProg.IsUpdated)
 				OnProgress((short)comProg.Percentage);
 			if(count == fileSize) {
-				status = StoreDataInFile(filePathName, downType, fileData.GetBuffer(), fileSize);
+				status = StoreDataInFile(ref filePathName, downType, fileData.GetBuffer(), fileSize);
 				if(status != StatusErrorCodes.COMM_OK) {
 					OnProgress(0);
 					return status;

@@ -32,11 +32,12 @@ namespace Mivanix.Tests
 			Comm.StatusInformation += (sender, e) => { lock(statuses) statuses.Add(e); };
 		}
 
-		// Starts the protocol and waits, at most 30 seconds, while it runs.
-		public void Run(OseComm.CommType commType = OseComm.CommType.CommSuccess, int times = 1)
+		// Starts the protocol and waits, at most 30 seconds, while it runs and, where a status is
+		// given, until that status is raised.
+		public void Run(OseComm.CommType commType = OseComm.CommType.CommSuccess, int times = 1, short until = 0)
 		{
 			Assert.True(Comm.StartProtocol(commType, times));
-			for(int i = 0; i < 300 && Comm.IsProtocolRunning; i++)
+			for(int i = 0; i < 300 && Comm.IsProtocolRunning && !Codes.Contains(until); i++)
 				Thread.Sleep(100);
 		}
 
