@@ -2014,7 +2014,7 @@ namespace Mivanix
 			if(inclTermId) {
 				OnStatusInformation(StatusErrorCodes.STAT_GET_VARIABLES_X, "id", terminalId);
 				if(fmt == VariableDataFormat.JSON)
-					output += string.Format("  \"id\": \"{0}\"\n", terminalId);
+					output += string.Format("  \"id\": \"{0}\",\n", terminalId);
 			}
 			
 			if(fmt == VariableDataFormat.JSON)
