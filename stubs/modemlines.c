@@ -3,11 +3,15 @@
  * Preloaded (LD_PRELOAD) into the process that runs the library: where the real ioctl fails with
  * ENOTTY for TIOCMGET, TIOCMSET, TIOCMBIS or TIOCMBIC, it answers from a line state kept in memory.
  * Every other call, and every call that the device answers itself, goes to the real ioctl.
+ * Where MODEMLINES_LOG names a file, each change of the emulated lines appends a line such as
+ * "DTR=1 RTS=0" to it.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
 #include <sys/ioctl.h>
 
 static int lines = 0;
@@ -27,12 +31,19 @@ int ioctl(int fd, unsigned long request, ...)
 		return result;
 
 	int *bits = (int *)arg;
+	int old = lines;
 	switch (request) {
 	case TIOCMGET: *bits = lines; break;
 	case TIOCMSET: lines = *bits; break;
 	case TIOCMBIS: lines |= *bits; break;
 	case TIOCMBIC: lines &= ~*bits; break;
 	default: return result;
+	}
+	const char *path = getenv("MODEMLINES_LOG");
+	FILE *log;
+	if (path && ((lines ^ old) & (TIOCM_DTR | TIOCM_RTS)) && (log = fopen(path, "a"))) {
+		fprintf(log, "DTR=%d RTS=%d\n", !!(lines & TIOCM_DTR), !!(lines & TIOCM_RTS));
+		fclose(log);
 	}
 	return 0;
 }

@@ -27,6 +27,8 @@ namespace Mivanix.Stubs
 
 		public DateTime Clock => DateTime.Now + clockOffset;
 		public Dictionary<string, string> Variables { get; } = new Dictionary<string, string>();
+		// The bytes received outside frames, where an IrDA adapter's speed byte lands.
+		public List<byte> OutsideFrames { get; } = new List<byte>();
 
 		readonly string folder;
 		readonly string link;
@@ -77,8 +79,10 @@ namespace Mivanix.Stubs
 			try {
 				while(true) {
 					byte start = Next();
-					if(start != 0x50)
+					if(start != 0x50) {
+						OutsideFrames.Add(start);
 						continue;
+					}
 					int length = Next() << 8 | Next();
 					if(length < 6 || length > 16384)
 						continue;
