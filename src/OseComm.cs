@@ -268,6 +268,9 @@ namespace Mivanix
 			}
 			// Welp, time to open the port and start up the protocol thread...
 			try {
+				// The protocol may have ended on its own and left the port open
+				if(port.IsOpen)
+					port.Close();
 				port.PortName = "COM" + COMport;
 				port.BaudRate = (int)baudrate;
 				port.Parity = Parity.None;
@@ -585,6 +588,10 @@ namespace Mivanix
 					sFile = String.Empty;
 			}
 			return sFile;
+		}
+
+		static string EscapeJson(string input) {
+			return input.Replace("\\", "\\\\").Replace("\"", "\\\"");
 		}
 		#endregion
 
@@ -1437,10 +1444,12 @@ namespace Mivanix
 					TransmitEndFinishFrame(sessionID, CMD_RECEIVE_FILE_FINISH);
 				OnStatusInformation(StatusErrorCodes.STAT_RECEIVE_FILE_OK, terminalFilename, filePathName);
 			}
-			else
+			else {
+				status = StatusErrorCodes.ERR_FILE_SIZE_MISMATCH;
 				OnStatusInformation(StatusErrorCodes.ERR_FILE_SIZE_MISMATCH, "", "");
+			}
 			OnProgress(0);
-			return StatusErrorCodes.COMM_OK;
+			return status;
 		}
 		
 		private StatusErrorCodes TransmitSendFileCommand(int sessionID, string filePathName, string terminalFilename, int drive, ref long fileSize) {
@@ -2014,7 +2023,7 @@ namespace Mivanix
 			if(inclTermId) {
 				OnStatusInformation(StatusErrorCodes.STAT_GET_VARIABLES_X, "id", terminalId);
 				if(fmt == VariableDataFormat.JSON)
-					output += string.Format("  \"id\": \"{0}\",\n", terminalId);
+					output += string.Format("  \"id\": \"{0}\",\n", EscapeJson(terminalId));
 			}
 			
 			if(fmt == VariableDataFormat.JSON)
@@ -2035,7 +2044,7 @@ namespace Mivanix
 						break;
 						// --- Manages JSON output
 					case VariableDataFormat.JSON:
-						output += string.Format("    \"{0}\": \"{1}\"", key, value);
+						output += string.Format("    \"{0}\": \"{1}\"", EscapeJson(key), EscapeJson(value));
 						output += i == (count-1) ? "\n" : ",\n";
 						break;
 				}
