@@ -33,6 +33,8 @@ namespace Mivanix
 		#region Constants
 		const int MAX_FRAME_SIZE = 16384;
 
+		const int FRAME_START_PC = 0x50;
+		const int FRAME_START_TERMINAL = 0x54;
 		const int POS_FRAME_LENGTH_1 = 1;
 		const int POS_FRAME_LENGTH_2 = 2;
 		const int POS_FRAME_START_SSID = 3;
@@ -861,7 +863,7 @@ namespace Mivanix
 				System.Diagnostics.Trace.WriteLine("PollForTerminal: " + e.Message);
 				return (int)StatusErrorCodes.ERR_COMPORT_ERROR;
 			}
-			_txBuffer[index++] = CMD_SET_VARIABLE;
+			_txBuffer[index++] = FRAME_START_PC;
 			_txBuffer[index++] = 0x00;
 			_txBuffer[index++] = 0x06;
 			_txBuffer[index++] = 0x05;
@@ -944,7 +946,7 @@ namespace Mivanix
 					System.Diagnostics.Trace.WriteLine("ReceiveSessionFrame: " + e.Message);
 					return StatusErrorCodes.ERR_COMPORT_ERROR;
 				}
-			} while(temp != CMD_GET_VARIABLE_FINISH);
+			} while(temp != FRAME_START_TERMINAL);
 
 			// We have found the frame start
 			_rxBuffer[p++] = (byte)temp;
@@ -1025,7 +1027,7 @@ namespace Mivanix
 		private StatusErrorCodes TransmitSessionFrame(int sessionID, int command, int errorCode, int blockNr, byte[] data, int dataLength) {
 			int	index = 0;
 
-			_txBuffer[index++] = CMD_SET_VARIABLE;
+			_txBuffer[index++] = FRAME_START_PC;
 			// Skip package length...
 			index = index + 2;
 
@@ -1041,8 +1043,8 @@ namespace Mivanix
 				Array.Copy(data, 0, _txBuffer, index, dataLength);
 				index += dataLength;
 			}
-			_txBuffer[1] = (byte)(((index+2) & 0xFF00) >> 8);
-			_txBuffer[2] = (byte)((index+2) & 0x00FF);
+			_txBuffer[POS_FRAME_LENGTH_1] = (byte)(((index+2) & 0xFF00) >> 8);
+			_txBuffer[POS_FRAME_LENGTH_2] = (byte)((index+2) & 0x00FF);
 
 			ushort crc16 = this.crc16.CalcCrc16(_txBuffer, index);
 			_txBuffer[index++] = (byte)((crc16 & 0xFF00) >> 8);
