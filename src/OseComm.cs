@@ -905,8 +905,8 @@ namespace Mivanix
 				OnStatusInformation(StatusErrorCodes.ERR_MAX_FRAME, "", "");
 				return (int)StatusErrorCodes.ERR_MAX_FRAME;
 			}
-			_terminalProtocolVersion[0] = _rxBuffer[FRAME_OVERHEAD];
-			_terminalProtocolVersion[1] = _rxBuffer[FRAME_OVERHEAD + 1];
+			_terminalProtocolVersion[0] = _rxBuffer[POS_FRAME_START_DATA + 2];
+			_terminalProtocolVersion[1] = _rxBuffer[POS_FRAME_START_DATA + 3];
 			return sessionID;
 		}
 		
@@ -1647,7 +1647,7 @@ namespace Mivanix
 					err = (StatusErrorCodes)rcvError; 
 					if(err == StatusErrorCodes.COMM_OK) {
 						// Get total number of files folders
-						for(int i=POS_FRAME_START_DATA; i<FRAME_OVERHEAD; i++) {
+						for(int i=POS_FRAME_START_DATA; i<POS_FRAME_START_DATA + 2; i++) {
 							totalFiles = totalFiles << 8;
 							totalFiles = totalFiles | _rxBuffer[i];
 						}
@@ -1722,7 +1722,7 @@ namespace Mivanix
 				}
 				fileInfo = ConvertBytesToString(_dataBuffer);
 				long fileSize = 0;
-				for(int j=POS_FRAME_START_DATA+4; j<POS_FRAME_START_DATA+4+4; j++) {
+				for(int j=13; j<13+4; j++) {
 					fileSize = fileSize << 8;
 					fileSize = fileSize | _dataBuffer[j];
 				}
@@ -1770,7 +1770,7 @@ namespace Mivanix
 				else {
 					err = (StatusErrorCodes)rcvError; 
 					if(err == StatusErrorCodes.COMM_OK) {
-						for(int i=POS_FRAME_START_DATA; i<FRAME_OVERHEAD; i++) {
+						for(int i=POS_FRAME_START_DATA; i<POS_FRAME_START_DATA + 2; i++) {
 							totalFiles = totalFiles << 8;
 							totalFiles = totalFiles | _rxBuffer[i];
 						}
@@ -1926,12 +1926,12 @@ namespace Mivanix
 					err = (StatusErrorCodes)rcvError; 
 					if(err == StatusErrorCodes.COMM_OK) {
 						// Get total number of variables
-						for(int i=POS_FRAME_START_DATA; i<FRAME_OVERHEAD; i++) {
+						for(int i=POS_FRAME_START_DATA; i<POS_FRAME_START_DATA + 2; i++) {
 							totalVars = totalVars << 8;
 							totalVars = totalVars | _rxBuffer[i];
 						}
 						// The variable value contains CR+LF so take out the last two bytes to remove CR+LF from termID
-						termId = Encoding.ASCII.GetString(_rxBuffer, FRAME_OVERHEAD, frameLength - FRAME_OVERHEAD - 2);
+						termId = Encoding.ASCII.GetString(_rxBuffer, POS_FRAME_START_DATA + 2, frameLength - FRAME_OVERHEAD - 2);
 						break;
 					}
 					if(err == StatusErrorCodes.ERR_FILE_UNAVAILABLE || err == StatusErrorCodes.ERR_KEY_NOT_FOUND) {
