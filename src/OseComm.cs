@@ -607,7 +607,7 @@ namespace Mivanix
 			CommOptionsObj options = null;
 
 			// setup run-while tables for success/fail counting
-			int forever	= 0;
+			int successTimes = 0;
 			int conTimes = 0;
 
 			while(true) {
@@ -829,8 +829,8 @@ namespace Mivanix
 
 				// Check stop conditions
 				if(_commType == CommType.CommSuccess && optCount == optTotal) {
-					if(++forever >= _commTimes) {
-						OnStatusInformation(StatusErrorCodes.STAT_ABORT_X_SUCCES, "" + forever, "");
+					if(++successTimes >= _commTimes) {
+						OnStatusInformation(StatusErrorCodes.STAT_ABORT_X_SUCCES, "" + successTimes, "");
 						return;
 					}
 				}

@@ -166,33 +166,33 @@ namespace Mivanix
             {
                 // Bit-rate 2400
                 case 2400:
-                    speedChar[0] = (byte)0x18;
+                    speedChar[0] = 0x18;
                     break;
                 // Bit-rate 4800
                 case 4800:
-                    speedChar[0] = (byte)0x16;
+                    speedChar[0] = 0x16;
                     break;
                 // Bit-rate 9600
                 case 9600:
-                    speedChar[0] = (byte)0x14;
+                    speedChar[0] = 0x14;
                     break;
                 // Bit-rate 19200
                 case 19200:
-                    speedChar[0] = (byte)0x13;
+                    speedChar[0] = 0x13;
                     break;
                 // Bit-rate 38400
                 case 38400:
-                    speedChar[0] = (byte)0x12;
+                    speedChar[0] = 0x12;
                     break;
                 // Bit-rate 57600
                 case 57600:
-                    speedChar[0] = (byte)0x11;
+                    speedChar[0] = 0x11;
                     break;
                 // Bit-rate 115200
                 case 115200:
                 // Any rate without a case gets the 115200 byte.
                 default:
-                    speedChar[0] = (byte)0x10;
+                    speedChar[0] = 0x10;
                     break;
             }
 
